@@ -1,0 +1,125 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using MediaBrowser.Controller.Library;
+using MediaBrowser.Controller.MediaEncoding;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
+
+namespace JellyThumb.Api;
+
+/// <summary>
+/// AllowAnonymous — no secrets returned.
+/// Path validated against Jellyfin's own library before ffmpeg ever touches it.
+/// </summary>
+[ApiController]
+[Route("JellyThumb")]
+[AllowAnonymous]
+public class ThumbController : ControllerBase
+{
+    private readonly ILibraryManager _library;
+    private readonly IMediaEncoder _encoder;
+    private readonly ILogger<ThumbController> _log;
+
+    public ThumbController(ILibraryManager library, IMediaEncoder encoder,
+                           ILogger<ThumbController> log)
+    {
+        _library = library;
+        _encoder = encoder;
+        _log = log;
+    }
+
+    /// <summary>Serves jellythumb.js — no API key needed.</summary>
+    [HttpGet("jellythumb.js")]
+    public IActionResult GetScript()
+    {
+        var stream = Assembly.GetExecutingAssembly()
+            .GetManifestResourceStream("JellyThumb.web.jellythumb.js");
+        if (stream == null) return NotFound();
+        return File(stream, "application/javascript");
+    }
+
+    /// <summary>
+    /// Returns a 320px wide thumbnail for the video identified by item ID.
+    /// <paramref name="pos"/> is the timestamp in whole seconds (snapped to 10s bins).
+    /// Always AllowAnonymous so the browser image tag works without auth headers.
+    /// </summary>
+    [HttpGet("frame")]
+    [ProducesResponseType(200)]
+    [ProducesResponseType(404)]
+    public async Task<IActionResult> GetFrame([FromQuery] string id, [FromQuery] int pos = 0,
+                                               CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(id) || !Guid.TryParse(id, out var guid))
+            return BadRequest("Invalid id");
+
+        // Snap to 10s bins — every hover position in the same 10s window shares one frame
+        pos = (int)(Math.Round(pos / 10.0) * 10);
+        if (pos < 0) pos = 0;
+
+        var cacheFile = Path.Combine(Plugin.ThumbnailCache, $"{id}_{pos}.jpg");
+
+        if (!System.IO.File.Exists(cacheFile))
+        {
+            // Resolve video path from Jellyfin's own library — never trust client path
+            var item = _library.GetItemById(guid);
+            if (item == null || string.IsNullOrEmpty(item.Path) || !System.IO.File.Exists(item.Path))
+                return NotFound();
+
+            if (!await ExtractFrameAsync(item.Path, pos, cacheFile, cancellationToken).ConfigureAwait(false))
+                return NotFound();
+        }
+
+        Response.Headers["Cache-Control"] = "public, max-age=3600";
+        return PhysicalFile(cacheFile, "image/jpeg");
+    }
+
+    private async Task<bool> ExtractFrameAsync(string input, int pos, string output,
+                                                CancellationToken ct)
+    {
+        var ffmpeg = _encoder.EncoderPath ?? "ffmpeg";
+        var tmp = output + ".tmp";
+        try
+        {
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            cts.CancelAfter(TimeSpan.FromSeconds(30));
+            using var proc = new Process
+            {
+                StartInfo = new ProcessStartInfo
+                {
+                    FileName = ffmpeg,
+                    ArgumentList =
+                    {
+                        "-ss", pos.ToString(), "-i", input, "-frames:v", "1",
+                        "-vf", "scale=320:-2", "-q:v", "4", "-y", tmp
+                    },
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true
+                }
+            };
+            proc.Start();
+            await proc.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+
+            if (proc.ExitCode == 0 && System.IO.File.Exists(tmp))
+            {
+                System.IO.File.Move(tmp, output, true);
+                return true;
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            _log.LogWarning("[JellyThumb] Frame extraction timed out: {Input} @{Pos}s", input, pos);
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "[JellyThumb] Frame extraction failed: {Input} @{Pos}s", input, pos);
+        }
+        try { System.IO.File.Delete(tmp); } catch { }
+        return false;
+    }
+}

@@ -1,0 +1,4 @@
+using MediaBrowser.Model.Plugins;
+
+namespace JellyThumb.Configuration;
+public class PluginConfiguration : BasePluginConfiguration { }
