@@ -16,6 +16,8 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
     public static Plugin? Instance { get; private set; }
     public static string ThumbnailCache { get; private set; } = "";
 
+    private readonly ILogger<Plugin> _logger;
+
     public override string Name => "JellyThumb";
     public override Guid Id => Guid.Parse("c8d4e6f2-a1b3-4c5d-8e9f-0a1b2c3d4e5f");
     public override string Description => "On-demand video timeline thumbnails — no pre-scanning required.";
@@ -24,6 +26,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         ILogger<Plugin> logger) : base(appPaths, xmlSerializer)
     {
         Instance = this;
+        _logger = logger;
         ThumbnailCache = Path.Combine(appPaths.CachePath, "jellythumb");
         Directory.CreateDirectory(ThumbnailCache);
 
@@ -46,6 +49,12 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
             "/JellyThumb/jellythumb.js",
             "",
             appPaths, logger);
+    }
+
+    public override void OnUninstalling()
+    {
+        ScriptInjector.Remove(Name, Id.ToString(), ApplicationPaths, _logger);
+        base.OnUninstalling();
     }
 
     public IEnumerable<PluginPageInfo> GetPages() =>

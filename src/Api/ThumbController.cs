@@ -95,7 +95,7 @@ public class ThumbController : ControllerBase
                     ArgumentList =
                     {
                         "-ss", pos.ToString(), "-i", input, "-frames:v", "1",
-                        "-vf", "scale=320:-2", "-q:v", "4", "-y", tmp
+                        "-vf", "scale=320:-2", "-q:v", "4", "-f", "image2", "-y", tmp
                     },
                     RedirectStandardError = true,
                     UseShellExecute = false,
