@@ -32,7 +32,6 @@ var paths = Stand<IApplicationPaths>.Of(new()
     ["get_CachePath"] = _ => Path.Combine(data, "cache"),
     ["get_WebPath"] = _ => webPath,
     ["get_PluginsPath"] = _ => Path.Combine(data, "plugins"),
-    ["get_PluginConfigurationsPath"] = _ => Path.Combine(data, "plugins", "configurations"),
 });
 builder.Services.AddSingleton(paths);
 builder.Services.AddSingleton(Stand<ILibraryManager>.Of(new()
