@@ -4,8 +4,10 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.MediaEncoding;
+using MediaBrowser.Controller.Net;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -13,7 +15,7 @@ using Microsoft.Extensions.Logging;
 namespace JellyThumb.Api;
 
 /// <summary>
-/// AllowAnonymous — no secrets returned.
+/// AllowAnonymous for the script; frames only for a signed-in user who may see the item.
 /// Path validated against Jellyfin's own library before ffmpeg ever touches it.
 /// </summary>
 [ApiController]
@@ -23,13 +25,15 @@ public class ThumbController : ControllerBase
 {
     private readonly ILibraryManager _library;
     private readonly IMediaEncoder _encoder;
+    private readonly IAuthorizationContext _auth;
     private readonly ILogger<ThumbController> _log;
 
     public ThumbController(ILibraryManager library, IMediaEncoder encoder,
-                           ILogger<ThumbController> log)
+                           IAuthorizationContext auth, ILogger<ThumbController> log)
     {
         _library = library;
         _encoder = encoder;
+        _auth = auth;
         _log = log;
     }
 
@@ -46,7 +50,7 @@ public class ThumbController : ControllerBase
     /// <summary>
     /// Returns a 320px wide thumbnail for the video identified by item ID.
     /// <paramref name="pos"/> is the timestamp in whole seconds (snapped to 10s bins).
-    /// Always AllowAnonymous so the browser image tag works without auth headers.
+    /// The browser image tag signs in with the ApiKey query parameter, as it sends no auth headers.
     /// </summary>
     [HttpGet("frame")]
     [ProducesResponseType(200)]
@@ -63,11 +67,15 @@ public class ThumbController : ControllerBase
 
         var cacheFile = Path.Combine(Plugin.ThumbnailCache, $"{id}_{pos}.jpg");
 
+        var auth = await _auth.GetAuthorizationInfo(Request).ConfigureAwait(false);
+        if (!auth.IsAuthenticated) return Unauthorized();
+        // Resolve video path from Jellyfin's own library, as this user may see it — never trust client path
+        var item = _library.GetItemById<BaseItem>(guid, auth.UserId);
+        if (item == null) return NotFound();
+
         if (!System.IO.File.Exists(cacheFile))
         {
-            // Resolve video path from Jellyfin's own library — never trust client path
-            var item = _library.GetItemById(guid);
-            if (item == null || string.IsNullOrEmpty(item.Path) || !System.IO.File.Exists(item.Path))
+            if (string.IsNullOrEmpty(item.Path) || !System.IO.File.Exists(item.Path))
                 return NotFound();
 
             if (!await ExtractFrameAsync(item.Path, pos, cacheFile, cancellationToken).ConfigureAwait(false))
@@ -82,7 +90,7 @@ public class ThumbController : ControllerBase
                                                 CancellationToken ct)
     {
         var ffmpeg = _encoder.EncoderPath ?? "ffmpeg";
-        var tmp = output + ".tmp";
+        var tmp = output + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -103,6 +111,8 @@ public class ThumbController : ControllerBase
                 }
             };
             proc.Start();
+            proc.BeginErrorReadLine();
+            using var kill = cts.Token.Register(() => proc.Kill());
             await proc.WaitForExitAsync(cts.Token).ConfigureAwait(false);
 
             if (proc.ExitCode == 0 && System.IO.File.Exists(tmp))

@@ -1,5 +1,5 @@
 // JellyThumb client: while the pointer moves over the player's timeline slider, shows the frame of the
-// hovered time above it, cut on demand by /JellyThumb/frame.
+// hovered time above it, cut on demand by /JellyThumb/frame for the signed-in user.
 (function () {
     var img = document.createElement('img');
     img.style.cssText = 'position:fixed;width:320px;display:none;pointer-events:none;z-index:10000';
@@ -15,7 +15,7 @@
         }
         var rect = slider.getBoundingClientRect();
         var pos = Math.floor((e.clientX - rect.left) / rect.width * video.duration);
-        img.src = '/JellyThumb/frame?id=' + match[1] + '&pos=' + pos;
+        img.src = '/JellyThumb/frame?id=' + match[1] + '&pos=' + pos + '&ApiKey=' + ApiClient.accessToken();
         img.style.left = Math.max(0, e.clientX - 160) + 'px';
         img.style.bottom = (window.innerHeight - rect.top + 8) + 'px';
         img.style.display = 'block';

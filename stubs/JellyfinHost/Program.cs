@@ -1,7 +1,8 @@
 // Stand-in for the Jellyfin server: it does the host's part for the JellyThumb plug-in and no more.
 // It gives the plug-in application paths under DataPath, a library of the files in MediaPath and an
-// encoder at EncoderPath (settings, e.g. --DataPath=data), starts it, routes its controller, serves
-// WebPath as the web client and streams the library's videos.
+// encoder at EncoderPath (settings, e.g. --DataPath=data), signs in the requests whose ApiKey query
+// parameter is the ApiKey setting, starts it, routes its controller, serves WebPath as the web client
+// and streams the library's videos.
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -11,6 +12,7 @@ using MediaBrowser.Controller;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.MediaEncoding;
+using MediaBrowser.Controller.Net;
 using MediaBrowser.Model.Serialization;
 using Microsoft.Extensions.FileProviders;
 
@@ -41,6 +43,13 @@ builder.Services.AddSingleton(Stand<ILibraryManager>.Of(new()
 builder.Services.AddSingleton(Stand<IMediaEncoder>.Of(new()
 {
     ["get_EncoderPath"] = _ => config["EncoderPath"] ?? "ffmpeg",
+}));
+builder.Services.AddSingleton(Stand<IAuthorizationContext>.Of(new()
+{
+    ["GetAuthorizationInfo"] = a => Task.FromResult(new AuthorizationInfo
+    {
+        IsAuthenticated = config["ApiKey"] is { Length: > 0 } key && ((HttpRequest)a![0]!).Query["ApiKey"] == key,
+    }),
 }));
 new PluginServiceRegistrator().RegisterServices(builder.Services, Stand<IServerApplicationHost>.Of(new()));
 builder.Services.AddControllers().AddApplicationPart(typeof(Plugin).Assembly);

@@ -49,7 +49,7 @@ public class PluginTests
     {
         using var server = new Server();
         var client = server.Start();
-        var frame = $"/JellyThumb/frame?id={server.VideoId}&pos=14";
+        var frame = $"/JellyThumb/frame?id={server.VideoId}&pos=14&ApiKey=key";
 
         var response = await client.GetAsync(frame);
 
@@ -72,11 +72,31 @@ public class PluginTests
         async Task<HttpStatusCode> Get(string query) => (await client.GetAsync("/JellyThumb/frame?" + query)).StatusCode;
 
         Assert.Equal(HttpStatusCode.BadRequest, await Get("id=abc"));
-        Assert.Equal(HttpStatusCode.NotFound, await Get($"id={Guid.NewGuid()}"));
-        Assert.Equal(HttpStatusCode.NotFound, await Get($"id={server.VideoId}&pos=100"));
+        Assert.Equal(HttpStatusCode.Unauthorized, await Get($"id={server.VideoId}&pos=0"));
+        Assert.Equal(HttpStatusCode.NotFound, await Get($"id={Guid.NewGuid()}&ApiKey=key"));
+        Assert.Equal(HttpStatusCode.NotFound, await Get($"id={server.VideoId}&pos=100&ApiKey=key"));
         Assert.Empty(Directory.GetFiles(server.Cache));
         File.Delete(server.Video);
-        Assert.Equal(HttpStatusCode.NotFound, await Get($"id={server.VideoId}&pos=0"));
+        Assert.Equal(HttpStatusCode.NotFound, await Get($"id={server.VideoId}&pos=0&ApiKey=key"));
+    }
+
+    [Fact]
+    public async Task CancellingAFrameRequestStopsItsFfmpeg()
+    {
+        using var server = new Server();
+        var encoder = Path.Combine(Path.GetDirectoryName(server.Cache)!, "slow-ffmpeg");
+        File.WriteAllText(encoder, "#!/bin/sh\necho $$ > \"$0.pid\"\nexec sleep 60\n");
+        File.SetUnixFileMode(encoder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        using var cancel = new CancellationTokenSource();
+        var request = server.Start(encoder).GetAsync($"/JellyThumb/frame?id={server.VideoId}&ApiKey=key", cancel.Token);
+        int pid;
+        while (!int.TryParse(File.Exists(encoder + ".pid") ? File.ReadAllText(encoder + ".pid") : "", out pid)) await Task.Delay(50);
+
+        cancel.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => request);
+        for (var i = 0; i < 50 && Directory.Exists($"/proc/{pid}"); i++) await Task.Delay(100);
+        Assert.False(Directory.Exists($"/proc/{pid}"));
     }
 
     [Fact]
