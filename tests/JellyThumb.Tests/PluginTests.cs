@@ -89,8 +89,10 @@ public class PluginTests
         File.SetUnixFileMode(encoder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         using var cancel = new CancellationTokenSource();
         var request = server.Start(encoder).GetAsync($"/JellyThumb/frame?id={server.VideoId}&ApiKey=key", cancel.Token);
-        int pid;
-        while (!int.TryParse(File.Exists(encoder + ".pid") ? File.ReadAllText(encoder + ".pid") : "", out pid)) await Task.Delay(50);
+        var pid = 0;
+        for (var i = 0; i < 50 && !int.TryParse(File.Exists(encoder + ".pid") ? File.ReadAllText(encoder + ".pid") : "", out pid); i++)
+            await Task.Delay(100);
+        Assert.NotEqual(0, pid);
 
         cancel.Cancel();
 
