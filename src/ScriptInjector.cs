@@ -92,7 +92,7 @@ public static class ScriptInjector
             var indexPath = Path.Combine(webPath, "index.html");
             if (!File.Exists(indexPath))
             {
-                logger.LogWarning("[{Plugin}] index.html not found at {P}.", pluginName, indexPath);
+                logger.LogWarning("[{Plugin}] index.html not found at {Path}.", pluginName, indexPath);
                 return;
             }
 
@@ -149,8 +149,8 @@ public static class ScriptInjector
                 .SelectMany(ctx => ctx.Assemblies)
                 .FirstOrDefault(a => a.FullName?.Contains("Jellyfin.Plugin.JavaScriptInjector",
                     StringComparison.OrdinalIgnoreCase) ?? false);
-            var pi = jsInjectorAssembly?.GetType("Jellyfin.Plugin.JavaScriptInjector.PluginInterface");
-            pi?.GetMethod("UnregisterAllScriptsFromPlugin")
+            var pluginInterface = jsInjectorAssembly?.GetType("Jellyfin.Plugin.JavaScriptInjector.PluginInterface");
+            pluginInterface?.GetMethod("UnregisterAllScriptsFromPlugin")
               ?.Invoke(null, new object[] { pluginId });
         }
         catch { }
