@@ -42,7 +42,7 @@ public static class ScriptInjector
                 .GetType("Jellyfin.Plugin.JavaScriptInjector.PluginInterface");
             if (pluginInterface == null) return false;
 
-            var payloadJson = System.Text.Json.JsonSerializer.Serialize(new
+            var payloadJson = JsonSerializer.Serialize(new
             {
                 id = pluginId + "-loader", name = pluginName + " loader",
                 script = loaderScript, enabled = true, requiresAuthentication = false,
