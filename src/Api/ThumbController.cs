@@ -9,6 +9,7 @@ using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.MediaEncoding;
 using MediaBrowser.Controller.Net;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 
@@ -53,8 +54,8 @@ public class ThumbController : ControllerBase
     /// The browser image tag signs in with the ApiKey query parameter, as it sends no auth headers.
     /// </summary>
     [HttpGet("frame")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetFrame([FromQuery] string id, [FromQuery] int pos = 0,
                                                CancellationToken cancellationToken = default)
     {
